@@ -548,6 +548,7 @@ namespace DrareRia.V8AccountManagement
 				// Locking disables the account; unlocking enables it.
 				user.Enabled = !LockFlag;
 				user.Save();
+				WriteLockUserLog(user, LockFlag);
 
 				Random rand = new Random();
 				if (rand.Next(RandEvent) == 0) throw new Exception(Resources.RestrictedVersion);
