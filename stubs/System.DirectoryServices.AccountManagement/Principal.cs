@@ -301,9 +301,14 @@ namespace System.DirectoryServices.AccountManagement
 			this.members = members;
 		}
 
+		object Member(Principal principal)
+		{
+			return members.FirstOrDefault(m => DirectoryStore.Eq(m as string, principal.Entry.Obj.Dn));
+		}
+
 		public bool Contains(Principal principal)
 		{
-			return members.Any(m => DirectoryStore.Eq(m as string, principal.Entry.Obj.Dn));
+			return Member(principal) != null;
 		}
 
 		public void Add(Principal principal)
@@ -313,7 +318,8 @@ namespace System.DirectoryServices.AccountManagement
 
 		public bool Remove(Principal principal)
 		{
-			return Contains(principal) && members.Remove(members.First(m => DirectoryStore.Eq(m as string, principal.Entry.Obj.Dn)));
+			object member = Member(principal);
+			return member != null && members.Remove(member);
 		}
 	}
 }
