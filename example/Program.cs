@@ -5,6 +5,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace DrareRia.V8AccountManagement.Example
 {
@@ -35,6 +36,20 @@ namespace DrareRia.V8AccountManagement.Example
 				Console.Error.WriteLine(e.GetBaseException().Message);
 				return 1;
 			}
+			finally
+			{
+				// COM+ keeps its server process after a call: stay up while work the call started (the
+				// new-user mail, sent with SendAsync) still runs on the thread pool, for at most five seconds.
+				for (int waited = 0; waited < 5000 && BusyPoolThreads() > 0; waited += 50) Thread.Sleep(50);
+			}
+		}
+
+		static int BusyPoolThreads()
+		{
+			int workers, ports, freeWorkers, freePorts;
+			ThreadPool.GetMaxThreads(out workers, out ports);
+			ThreadPool.GetAvailableThreads(out freeWorkers, out freePorts);
+			return workers - freeWorkers + ports - freePorts;
 		}
 
 		/// <summary>string and object stay text, a string[] is given comma-separated.</summary>
