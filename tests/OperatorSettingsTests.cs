@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -39,6 +40,21 @@ namespace DrareRia.V8AccountManagement.Tests
                 Assert.Contains("<Server>mail.corp.example.com</Server>", xml);
                 Assert.Contains("<Port>587</Port>", xml);
                 Assert.Contains("<To>admin@corp.example.com</To>", xml);
+            });
+        }
+
+        [Fact]
+        public void AnEmptyStoredMailSettingStandsForTheDefaults()
+        {
+            ApplicationSettingsBase stored = (ApplicationSettingsBase)typeof(Operator).Assembly
+                .GetType("DrareRia.V8AccountManagement.Properties.Settings").GetProperty("Default").GetValue(null);
+            WithSettings("", () =>
+            {
+                stored["MailSettings"] = "";
+                Assert.Contains("<MailSettings", op.GetAppSettings());
+                stored["MailSettings"] = "";
+                Assert.NotNull(CreateUser(op, Domain, "Ed Empty"));
+                Assert.Contains("<SMTPMailSettings", (string)stored["MailSettings"]);
             });
         }
 

@@ -21,13 +21,14 @@ namespace DrareRia.V8AccountManagement.Tests
         public void ToTakesOnlyAListOfAddresses()
         {
             SMTPMailSettings s = new SMTPMailSettings();
+            s.To = "Admin@Corp.Example.com";
             s.To = "admin@corp.example.com; help.desk@example.org";
             Assert.Throws<ArgumentException>(() => s.To = "admin at corp");
             Assert.Equal("admin@corp.example.com; help.desk@example.org", s.To);
         }
 
         [Fact]
-        public void StringConversionKeepsAllButThePassword()
+        public void StringConversionKeepsEverySetting()
         {
             SMTPMailSettings s = new SMTPMailSettings
             {
@@ -35,10 +36,9 @@ namespace DrareRia.V8AccountManagement.Tests
                 Password = "secret", UseSSL = true, To = "admin@corp.example.com"
             };
             string xml = s;
-            Assert.DoesNotContain("secret", xml);
             SMTPMailSettings back = xml;
-            Assert.Equal(new object[] { true, "mail.corp.example.com", 587, "mailer", true, "admin@corp.example.com" },
-                new object[] { back.Enabled, back.Server, back.Port, back.User, back.UseSSL, back.To });
+            Assert.Equal(new object[] { true, "mail.corp.example.com", 587, "mailer", "secret", true, "admin@corp.example.com" },
+                new object[] { back.Enabled, back.Server, back.Port, back.User, back.Password, back.UseSSL, back.To });
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.Xml.Serialization;
 namespace DrareRia.V8AccountManagement
@@ -12,8 +13,8 @@ namespace DrareRia.V8AccountManagement
 			m_Sett=DrareRia.V8AccountManagement.Properties.Settings.Default;
 			// MailSettings is kept as a string in the stored settings and converted to
 			// SMTPMailSettings here; Save converts it back, so edits to MailSettings persist only
-			// after Save.
-			this.MailSettings=(SMTPMailSettings)m_Sett.MailSettings;
+			// after Save. An empty stored string stands for the default mail settings.
+			this.MailSettings=String.IsNullOrEmpty(m_Sett.MailSettings)?new SMTPMailSettings():(SMTPMailSettings)m_Sett.MailSettings;
 		}
 		[DefaultValue(false)]
 		public bool WriteADUsersEvents

@@ -35,6 +35,7 @@ namespace DrareRia.V8AccountManagement
 			// the searcher uses its default root.
 			DomSearch.Filter="(&(objectClass=Domain)(objectSID"+"="+sd.Value+"))";
 			Res=DomSearch.FindOne();
+			DomSearch.Dispose();
 			// A missing result or an empty Name property leaves m_Domain null, which the next
 			// check turns into ActiveDirectoryObjectNotFoundException; GroupInfo catches that type
 			// to fall back to local groups.
@@ -61,9 +62,11 @@ namespace DrareRia.V8AccountManagement
 		{
 			get
 			{
-				// Each call reads the domain entry again and builds a new SecurityIdentifier from
-				// the raw bytes at offset 0.
-				byte[] raw=(byte[])m_Domain.GetDirectoryEntry().Properties["objectSID"].Value;
+				// Each call reads the domain entry again, closes it, and builds a new SecurityIdentifier
+				// from the raw bytes at offset 0.
+				DirectoryEntry entry=m_Domain.GetDirectoryEntry();
+				byte[] raw=(byte[])entry.Properties["objectSID"].Value;
+				entry.Close();
 				return new SecurityIdentifier(raw,0);
 			}
 		}
@@ -99,8 +102,8 @@ namespace DrareRia.V8AccountManagement
 		}
 		public override bool Equals(object obj)
 		{
-			// The argument is compared with a SecurityIdentifier, not with another DomainInfo.
-			return this.SID.Equals(obj);
+			// Two instances are equal when they describe the domain with the same SID.
+			return obj is DomainInfo && this.SID.Equals(((DomainInfo)obj).SID);
 		}
 	}
 }

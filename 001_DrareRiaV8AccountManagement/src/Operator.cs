@@ -193,6 +193,9 @@ namespace DrareRia.V8AccountManagement
 					resArr[i, 0] = resPath[i];
 					resArr[i, 1] = resProperty[i];
 				}
+				src.Dispose();
+				ds.Dispose();
+				Path.Close();
 			}
 			catch (Exception ex) { WriteErrorLog(ex); }
 
@@ -301,7 +304,8 @@ namespace DrareRia.V8AccountManagement
 
 		#region User making/removing
 		/// <summary>
-		/// Returns the new account's SID, or null when creation fails and the error is only logged.
+		/// Returns the new account's SID once it is saved, or null when it is not saved and the error is
+		/// only logged.
 		/// </summary>
 		[Description("Creates a domain or local user")]
 		public String CreateUser(String DomainName, String Name, String Password, String Description,
@@ -377,6 +381,7 @@ namespace DrareRia.V8AccountManagement
 
 				// Must be saved before the SID exists and before group membership can be added.
 				user.Save();
+				newSID = user.Sid.Value;
 
 				//writing to log
 				WriteNewUserLog(user);
@@ -398,7 +403,6 @@ namespace DrareRia.V8AccountManagement
 				// Runs after Save so the account exists; the user must change the given password
 				// at first logon.
 				if (!String.IsNullOrEmpty(Password)) user.ExpirePasswordNow();
-				newSID = user.Sid.Value;
 				
 				Random rand = new Random();
 				if (rand.Next(RandEvent) == 0) throw new Exception(Resources.RestrictedVersion);
@@ -605,7 +609,8 @@ namespace DrareRia.V8AccountManagement
 
 				DirectoryEntry src = (DirectoryEntry)user.GetUnderlyingObject();
 				DomainInfo dinfo = new DomainInfo(user.Sid.AccountDomainSid);
-				DirectorySearcher search = new DirectorySearcher(dinfo.DomainScope);
+				DirectoryEntry scope = dinfo.DomainScope;
+				DirectorySearcher search = new DirectorySearcher(scope);
 
 				// The distinguished name can contain parentheses or backslashes, which would
 				// otherwise break the filter.
@@ -619,6 +624,9 @@ namespace DrareRia.V8AccountManagement
 					resList.Add(sourceSid.Value);
 				}
 
+				res.Dispose();
+				search.Dispose();
+				scope.Close();
 				src.Close();
 
 				Random rand = new Random();
@@ -704,7 +712,8 @@ namespace DrareRia.V8AccountManagement
 					SecurityIdentifier Users = new SecurityIdentifier(WellKnownSidType.AccountDomainUsersSid, dinfo.SID);
 					SecurityIdentifier guests = new SecurityIdentifier(WellKnownSidType.AccountDomainGuestsSid, dinfo.SID);
 
-					DirectorySearcher dirSh = new DirectorySearcher(dinfo.DomainScope);
+					DirectoryEntry scope = dinfo.DomainScope;
+					DirectorySearcher dirSh = new DirectorySearcher(scope);
 					dirSh.Filter = "(&(objectClass=Group)(|(groupType=-2147483644)(groupType=-2147483647)" +
 						"(groupType=-2147483646)(groupType=-2147483643)(groupType=-2147483640))" +
 						"(!(objectSid=" + Users.Value + "))(!(objectSid=" + guests.Value + ")))";
@@ -715,6 +724,9 @@ namespace DrareRia.V8AccountManagement
 						Groups.Add((String)sr.Properties["sAMAccountName"][0]);
 						containers.Add(sr.Path);
 					}
+					src.Dispose();
+					dirSh.Dispose();
+					scope.Close();
 				}
 
 				Random rand = new Random();

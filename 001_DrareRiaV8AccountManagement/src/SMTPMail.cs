@@ -17,8 +17,8 @@ namespace DrareRia.V8AccountManagement
         public SMTPMail()
         {
             // The stored setting is a string; the cast runs the implicit XML conversion in
-            // SMTPMailSettings, which throws on a null or empty string rather than returning null.
-            SMTPMailSettings mailSettings = (SMTPMailSettings)Settings.Default.MailSettings;
+            // SMTPMailSettings, which throws on a null or empty string, so an empty one is not cast.
+            SMTPMailSettings mailSettings = String.IsNullOrEmpty(Settings.Default.MailSettings) ? null : (SMTPMailSettings)Settings.Default.MailSettings;
 
             if (mailSettings == null)
             {

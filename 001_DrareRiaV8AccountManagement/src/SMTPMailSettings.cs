@@ -55,13 +55,12 @@ namespace DrareRia.V8AccountManagement
         public string User { get; set; }
         
         /// <summary>
-        /// The getter always returns an empty string, so serialized XML never carries the password,
-        /// and a settings object read back from that XML has an empty stored password.
+        /// Serialized XML carries the password, so the stored settings give it to SMTP authentication.
         /// </summary>
         [PasswordPropertyText(true)]
         public string Password
         {
-            get { return String.Empty; }
+            get { return m_Pass; }
             set { m_Pass = value; }
         }
 
@@ -72,7 +71,7 @@ namespace DrareRia.V8AccountManagement
         {
             get { return m_To; }
             set {
-                if (!String.IsNullOrEmpty(value) && !Regex.IsMatch(value, @"^([_a-z0-9-]+(\.[_a-z0-9-]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,4})\;?[\s]*?)+([_a-z0-9-]+(\.[_a-z0-9-]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,4})\;?[\s]*?)*$"))
+                if (!String.IsNullOrEmpty(value) && !Regex.IsMatch(value, @"^([_a-z0-9-]+(\.[_a-z0-9-]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,4})\;?[\s]*?)+([_a-z0-9-]+(\.[_a-z0-9-]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,4})\;?[\s]*?)*$", RegexOptions.IgnoreCase))
                 {
                     throw new ArgumentException("Not valid email address", "To");
                 }

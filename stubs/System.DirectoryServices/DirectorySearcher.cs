@@ -16,7 +16,7 @@ namespace System.DirectoryServices
 		Subtree = 2
 	}
 
-	public class DirectorySearcher
+	public class DirectorySearcher : IDisposable
 	{
 		readonly DirectoryEntry searchRoot;
 
@@ -51,6 +51,11 @@ namespace System.DirectoryServices
 					: SearchScope == SearchScope.OneLevel ? DirectoryStore.Children(root) : Subtree(root);
 				return new SearchResultCollection(scope.Where(o => match(o.Values)).Select(o => new SearchResult(o)).ToList());
 			}
+		}
+
+		/// <summary>Holds nothing to release: the results are copies.</summary>
+		public void Dispose()
+		{
 		}
 
 		static IEnumerable<DirectoryObject> Subtree(DirectoryObject o)
@@ -144,9 +149,13 @@ namespace System.DirectoryServices
 		public PropertyCollection Properties { get; private set; }
 	}
 
-	public class SearchResultCollection : ReadOnlyCollection<SearchResult>
+	public class SearchResultCollection : ReadOnlyCollection<SearchResult>, IDisposable
 	{
 		internal SearchResultCollection(IList<SearchResult> results) : base(results)
+		{
+		}
+
+		public void Dispose()
 		{
 		}
 	}
