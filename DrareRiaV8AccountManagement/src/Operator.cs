@@ -34,7 +34,7 @@ namespace DrareRia.V8AccountManagement
 		#region Constructor
 		static Operator()
 		{
-			UserPrincipal user = UserPrincipal.Current as UserPrincipal;
+			UserPrincipal user = UserPrincipal.Current;
 			m_CurrentContType = user.ContextType;
 		}
 
@@ -645,8 +645,7 @@ namespace DrareRia.V8AccountManagement
 			{
 				if (!String.IsNullOrEmpty(Picture))
 				{
-					MemoryStream ms = null;
-					ms = new MemoryStream(Convert.FromBase64String(Picture));
+					MemoryStream ms = new MemoryStream(Convert.FromBase64String(Picture));
 					JpegCompressor jc = new JpegCompressor(ms);
 					try
 					{

@@ -25,10 +25,10 @@ namespace DrareRia.V8AccountManagement
         {
             Type t = this.GetType();
             // User, Password and To have no attribute and are left null.
-            Enabled = (bool)((DefaultValueAttribute)((System.Attribute[])t.GetProperty("Enabled").GetCustomAttributes(typeof(DefaultValueAttribute), false))[0]).Value;
-            Server = (string)((DefaultValueAttribute)((System.Attribute[])t.GetProperty("Server").GetCustomAttributes(typeof(DefaultValueAttribute), false))[0]).Value;
-            Port = (int)((DefaultValueAttribute)((System.Attribute[])t.GetProperty("Port").GetCustomAttributes(typeof(DefaultValueAttribute), false))[0]).Value;
-            UseSSL = (bool)((DefaultValueAttribute)((System.Attribute[])t.GetProperty("UseSSL").GetCustomAttributes(typeof(DefaultValueAttribute), false))[0]).Value;
+            Enabled = (bool)((DefaultValueAttribute)t.GetProperty("Enabled").GetCustomAttributes(typeof(DefaultValueAttribute), false)[0]).Value;
+            Server = (string)((DefaultValueAttribute)t.GetProperty("Server").GetCustomAttributes(typeof(DefaultValueAttribute), false)[0]).Value;
+            Port = (int)((DefaultValueAttribute)t.GetProperty("Port").GetCustomAttributes(typeof(DefaultValueAttribute), false)[0]).Value;
+            UseSSL = (bool)((DefaultValueAttribute)t.GetProperty("UseSSL").GetCustomAttributes(typeof(DefaultValueAttribute), false)[0]).Value;
         }
 
         [DefaultValue(false)]
@@ -37,7 +37,7 @@ namespace DrareRia.V8AccountManagement
         [DefaultValue("localhost")]
         public string Server { get; set; }
 
-        [DefaultValue((int)25)]
+        [DefaultValue(25)]
         public int Port
         {
             get { return m_Port; }

@@ -147,8 +147,7 @@ namespace DrareRia.V8AccountManagement.Setup
             if (IsServer)
             {
                 args[0] = 0;
-                object application = null;
-                application = apps.GetType().InvokeMember(AdminMethods.methItem,
+                object application = apps.GetType().InvokeMember(AdminMethods.methItem,
                     BindingFlags.GetProperty, null,
                     apps, args);
                 ServerSettings.Save();
