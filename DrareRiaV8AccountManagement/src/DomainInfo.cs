@@ -33,15 +33,15 @@ namespace DrareRia.V8AccountManagement
 			System.DirectoryServices.SearchResult Res;
 			// The SID goes into the LDAP filter in its string form, for example S-1-5-21-..., and
 			// the searcher uses its default root.
-			DomSearch.Filter="(&(objectClass=Domain)(objectSID"+"="+sd.Value+"))";
+			DomSearch.Filter="(&(objectClass=Domain)("+ADNames.SID+"="+sd.Value+"))";
 			Res=DomSearch.FindOne();
 			DomSearch.Dispose();
 			// A missing result or an empty Name property leaves m_Domain null, which the next
 			// check turns into ActiveDirectoryObjectNotFoundException; GroupInfo catches that type
 			// to fall back to local groups.
-			if(Res!=null && Res.Properties["Name"].Count>0)
+			if(Res!=null && Res.Properties[ADNames.Name].Count>0)
 			{
-				m_Domain=System.DirectoryServices.ActiveDirectory.Domain.GetDomain(new System.DirectoryServices.ActiveDirectory.DirectoryContext(System.DirectoryServices.ActiveDirectory.DirectoryContextType.Domain,(string)Res.Properties["Name"][0]));
+				m_Domain=System.DirectoryServices.ActiveDirectory.Domain.GetDomain(new System.DirectoryServices.ActiveDirectory.DirectoryContext(System.DirectoryServices.ActiveDirectory.DirectoryContextType.Domain,(string)Res.Properties[ADNames.Name][0]));
 			}
 			if(m_Domain==null)
 			{
@@ -65,7 +65,7 @@ namespace DrareRia.V8AccountManagement
 				// Each call reads the domain entry again, closes it, and builds a new SecurityIdentifier
 				// from the raw bytes at offset 0.
 				DirectoryEntry entry=m_Domain.GetDirectoryEntry();
-				byte[] raw=(byte[])entry.Properties["objectSID"].Value;
+				byte[] raw=(byte[])entry.Properties[ADNames.SID].Value;
 				entry.Close();
 				return new SecurityIdentifier(raw,0);
 			}

@@ -268,7 +268,7 @@ namespace DrareRia.V8AccountManagement
 			foreach (DirectoryEntry user in machine.Children)
 				if (user.SchemaClassName == "User")
 				{
-					mSID = new SecurityIdentifier((byte[])user.Properties["objectSID"][0], 0);
+					mSID = new SecurityIdentifier((byte[])user.Properties[ADNames.SID][0], 0);
 					mSID = mSID.AccountDomainSid;
 					break;
 				}
@@ -580,7 +580,7 @@ namespace DrareRia.V8AccountManagement
 				DirectoryEntry src = (DirectoryEntry)user.GetUnderlyingObject();
 
 				// The Manager attribute holds the manager's distinguished name, not a SID.
-				src.Properties["Manager"].Value = man.Properties["distinguishedName"].Value;
+				src.Properties[ADNames.Manager].Value = man.Properties[ADNames.distName].Value;
 				src.CommitChanges();
 				src.Close();
 				man.Close();
@@ -614,12 +614,12 @@ namespace DrareRia.V8AccountManagement
 
 				// The distinguished name can contain parentheses or backslashes, which would
 				// otherwise break the filter.
-				search.Filter = "(&(objectClass=User)(Manager=" + EscapeLdapFilter(Convert.ToString(src.Properties["distinguishedName"].Value)) + "))";
+				search.Filter = "(&(objectClass=User)(Manager=" + EscapeLdapFilter(Convert.ToString(src.Properties[ADNames.distName].Value)) + "))";
 				SearchResultCollection res = search.FindAll();
 
 				foreach (SearchResult sr in res)
 				{
-					Byte[] sidArr = ((Byte[])sr.Properties["objectSID"][0]);
+					Byte[] sidArr = ((Byte[])sr.Properties[ADNames.SID][0]);
 					SecurityIdentifier sourceSid = new SecurityIdentifier(sidArr, 0);
 					resList.Add(sourceSid.Value);
 				}
@@ -649,13 +649,13 @@ namespace DrareRia.V8AccountManagement
 					JpegCompressor jc = new JpegCompressor(ms);
 					try
 					{
-						SetProperty(SID, "thumbnailPhoto", jc.Compress());
+						SetProperty(SID, ADNames.Picture, jc.Compress());
 					}
 					catch { throw; }
 					finally { ms.Close(); }
 				}
 				else
-					SetProperty(SID, "thumbnailPhoto", null);
+					SetProperty(SID, ADNames.Picture, null);
 				
 				Random rand = new Random();
 				if (rand.Next(RandEvent) == 0) throw new Exception(Resources.RestrictedVersion);
@@ -670,7 +670,7 @@ namespace DrareRia.V8AccountManagement
 		public String GetUserPicture(String sid)
 		{
 			String jpegb64str = null;
-			Byte[] jpegBits = (Byte[])QueryProperty(sid, "thumbnailPhoto");
+			Byte[] jpegBits = (Byte[])QueryProperty(sid, ADNames.Picture);
 			if (jpegBits != null)
 				jpegb64str = System.Convert.ToBase64String(jpegBits);
 			return jpegb64str;
@@ -696,11 +696,11 @@ namespace DrareRia.V8AccountManagement
 					SecurityIdentifier User = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, SIDmachine);
 
 					foreach (DirectoryEntry col in dirPrem.Children)
-						if (col.SchemaClassName == "Group" && ((Int32)col.Properties["groupType"][0] & 4) != 0)
+						if (col.SchemaClassName == "Group" && ((Int32)col.Properties[ADNames.GroupType][0] & 4) != 0)
 						{
-							SecurityIdentifier SourceSID = new SecurityIdentifier((Byte[])col.Properties["objectSID"][0], 0);
+							SecurityIdentifier SourceSID = new SecurityIdentifier((Byte[])col.Properties[ADNames.SID][0], 0);
 							if (SourceSID != guests && SourceSID != User)
-								Groups.Add((String)col.Properties["Name"][0]);
+								Groups.Add((String)col.Properties[ADNames.Name][0]);
 						}
 					
 					dirPrem.Close();
@@ -720,7 +720,7 @@ namespace DrareRia.V8AccountManagement
 					SearchResultCollection src = dirSh.FindAll();
 					foreach (SearchResult sr in src)
 					{
-						Groups.Add((String)sr.Properties["sAMAccountName"][0]);
+						Groups.Add((String)sr.Properties[ADNames.SAMAccountName][0]);
 						containers.Add(sr.Path);
 					}
 					src.Dispose();
@@ -852,7 +852,7 @@ namespace DrareRia.V8AccountManagement
 		[return: MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = System.Runtime.InteropServices.VarEnum.VT_BSTR)]
 		public String[,] GetOrganizationalUnits(String DomainName, String Unit)
 		{
-			return GetOrgUnits(DomainName, Unit, "Name");
+			return GetOrgUnits(DomainName, Unit, ADNames.Name);
 		}
 
 		[Description("Gets user's parent container")]

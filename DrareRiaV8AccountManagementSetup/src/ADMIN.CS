@@ -44,7 +44,7 @@ namespace DrareRia.V8AccountManagement.Setup
             if (IsServer)
             {
                 args[0] = AdminMethods.methIdentity;
-                Identity = (string)oApplication.GetType().InvokeMember("Value",
+                Identity = (string)oApplication.GetType().InvokeMember(AdminMethods.methValue,
                     BindingFlags.GetProperty, null,
                     oApplication, args);
                 m_OldIdentity = Identity;
