@@ -690,20 +690,20 @@ namespace DrareRia.V8AccountManagement
 			{
 				if (String.IsNullOrEmpty(DomainName))
 				{
-					DirectoryEntry dirPrem = new DirectoryEntry("WinNT://" + Environment.MachineName); //Local machine
+					DirectoryEntry machine = new DirectoryEntry("WinNT://" + Environment.MachineName); //Local machine
 					SecurityIdentifier SIDmachine = MachineSID();
 					SecurityIdentifier guests = new SecurityIdentifier(WellKnownSidType.BuiltinGuestsSid, SIDmachine);
-					SecurityIdentifier User = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, SIDmachine);
+					SecurityIdentifier Users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, SIDmachine);
 
-					foreach (DirectoryEntry col in dirPrem.Children)
+					foreach (DirectoryEntry col in machine.Children)
 						if (col.SchemaClassName == "Group" && ((Int32)col.Properties[ADNames.GroupType][0] & 4) != 0)
 						{
 							SecurityIdentifier SourceSID = new SecurityIdentifier((Byte[])col.Properties[ADNames.SID][0], 0);
-							if (SourceSID != guests && SourceSID != User)
+							if (SourceSID != guests && SourceSID != Users)
 								Groups.Add((String)col.Properties[ADNames.Name][0]);
 						}
 					
-					dirPrem.Close();
+					machine.Close();
 				}
 				else
 				{
